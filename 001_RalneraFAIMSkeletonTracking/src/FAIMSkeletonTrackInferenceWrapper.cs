@@ -49,7 +49,7 @@ namespace Ralnera.FAIM.SkeletonTracking
             IntPtr skeletonTrackingHandle = IntPtr.Zero;
             // The key file path is marshalled as an ANSI string.
             var errorCode = SkeletonTrackingNativeMethods.FAIM_SKEL_create_handle(out skeletonTrackingHandle, activationKeyFile);
-            if (errorCode == ReturnCode.FAIM_ACTIVATION_KEY_NOT_FOUND || errorCode == ReturnCode.FAIM_INVALID_ACTIVATION_KEY)
+            if (errorCode == ReturnCode.FAIM_EC_FILE_DOES_NOT_EXIST || errorCode == ReturnCode.FAIM_EC_INVALID_ACTIVATION_KEY)
             {
                 System.Console.WriteLine("Activation key does not exist. Please try again with a valid key.");
             }
@@ -94,10 +94,12 @@ namespace Ralnera.FAIM.SkeletonTracking
         /// <summary>
         /// Picks the reference frame for id tracking. Returns false for pipeline 0, for an unknown
         /// pipeline or for an empty history, and the caller then skips the id update. When it
-        /// returns true with an empty queue, the buffer is a zeroed struct.
+        /// returns true with an empty queue, the buffer is a zeroed struct. last_buffer_dequeued tells
+        /// whether the buffer has left the queue, and only then must the caller release it.
         /// </summary>
-        private bool GetOldestBufferForTracking(int pipelineID, out FAIM_SKEL_Buffer last_buffer)
+        private bool GetOldestBufferForTracking(int pipelineID, out FAIM_SKEL_Buffer last_buffer, out bool last_buffer_dequeued)
         {
+            last_buffer_dequeued = false;
             if(!trackingHistorySkelBuffers.ContainsKey(pipelineID) || pipelineID == 0 || trackingHistorySkelBuffers.Count == 0)
             {
                 last_buffer = new FAIM_SKEL_Buffer();
@@ -107,8 +109,7 @@ namespace Ralnera.FAIM.SkeletonTracking
             if(trackingHistorySkelBuffers[pipelineID].Count > 0)
             {
                 // Below the limit the buffer stays queued and is only read. At or above the limit
-                // it leaves the queue, and the caller must release it once the new frame has been
-                // queued.
+                // it leaves the queue, and the caller must release it.
                 if(trackingHistorySkelBuffers[pipelineID].Count < MaxTrackingHistorySize)
                 {
                     last_buffer = trackingHistorySkelBuffers[pipelineID].Peek();
@@ -116,6 +117,7 @@ namespace Ralnera.FAIM.SkeletonTracking
                 else
                 {
                     last_buffer = trackingHistorySkelBuffers[pipelineID].Dequeue();
+                    last_buffer_dequeued = true;
                 }
             }
             else
@@ -160,7 +162,8 @@ namespace Ralnera.FAIM.SkeletonTracking
                 FAIM_SKEL_Buffer skeletonsBuffer = new FAIM_SKEL_Buffer();
 
                 FAIM_SKEL_Buffer last_buffer;
-                bool got_last_buffer = GetOldestBufferForTracking(pipelineID, out last_buffer);
+                bool last_buffer_dequeued;
+                bool got_last_buffer = GetOldestBufferForTracking(pipelineID, out last_buffer, out last_buffer_dequeued);
 
                 bool added_to_history = false;
                 try
@@ -220,13 +223,13 @@ namespace Ralnera.FAIM.SkeletonTracking
                 }
                 finally
                 {
-                    // Exactly one buffer is freed per call. Once the new result is in history, the
-                    // dequeued old one is freed. Otherwise the new one is freed.
-                    if(added_to_history)
+                    // The old buffer is freed only once it has left the queue; a peeked one stays
+                    // queued. The new one is freed unless it went into history.
+                    if(last_buffer_dequeued)
                     {
                         SkeletonTrackingNativeMethods.FAIM_SKEL_release_buffer(ref last_buffer);
                     }
-                    else
+                    if(!added_to_history)
                     {
                         SkeletonTrackingNativeMethods.FAIM_SKEL_release_buffer(ref skeletonsBuffer);
                     }
@@ -235,11 +238,20 @@ namespace Ralnera.FAIM.SkeletonTracking
         }
         
         /// <summary>
-        /// Drops the queued buffers without releasing them natively. The next call for this
-        /// pipeline starts with no reference frame, and ids are not matched against earlier frames.
+        /// Releases the queued buffers natively and drops them. The next call for this pipeline
+        /// starts with no reference frame, and ids are not matched against earlier frames.
         /// </summary>
         public void ClearTrackingHistory(int pipelineID)
         {
+            Queue<FAIM_SKEL_Buffer> history;
+            if (trackingHistorySkelBuffers.TryGetValue(pipelineID, out history))
+            {
+                while (history.Count > 0)
+                {
+                    FAIM_SKEL_Buffer buffer = history.Dequeue();
+                    SkeletonTrackingNativeMethods.FAIM_SKEL_release_buffer(ref buffer);
+                }
+            }
             trackingHistorySkelBuffers.Remove(pipelineID);
         }
 
@@ -275,7 +287,8 @@ namespace Ralnera.FAIM.SkeletonTracking
             FAIM_SKEL_Buffer skeletonsBuffer = new FAIM_SKEL_Buffer();
 
             FAIM_SKEL_Buffer last_buffer;
-            bool got_last_buffer = GetOldestBufferForTracking(pipelineID, out last_buffer);
+            bool last_buffer_dequeued;
+            bool got_last_buffer = GetOldestBufferForTracking(pipelineID, out last_buffer, out last_buffer_dequeued);
 
             bool added_to_history = false;
             try
@@ -332,13 +345,12 @@ namespace Ralnera.FAIM.SkeletonTracking
             }
             finally
             {
-                // Same single release as in RunInference. The buffer added to history is not
-                // freed.
-                if (added_to_history)
+                // Same releases as in RunInference. The buffer added to history is not freed.
+                if (last_buffer_dequeued)
                 {
                     SkeletonTrackingNativeMethods.FAIM_SKEL_release_buffer(ref last_buffer);
                 }
-                else
+                if (!added_to_history)
                 {
                     SkeletonTrackingNativeMethods.FAIM_SKEL_release_buffer(ref skeletonsBuffer);
                 }

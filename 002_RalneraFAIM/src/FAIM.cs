@@ -544,12 +544,19 @@ namespace Ralnera.FAIM
             // dedicated case in ErrorHandler, so it surfaces as a GeneralError.
             ErrorHandler.Handle(NativeMethods.FAIM_wait_for_result(Handle, asyncRequestHandle, out nativeBuffer, timeout));
 
-            // The native output buffer is copied here but not released in this method. Releasing
-            // it is left to the native side or to ReleaseOutputBuffer.
-            buffers = new Buffer[nativeBuffer.nNumberOfOutputBuffers];
-            for (int i = 0; i < nativeBuffer.nNumberOfOutputBuffers; i++){
-                    FAIM_Buffer innerBuffer = (FAIM_Buffer)Marshal.PtrToStructure(nativeBuffer.buffers + i * Marshal.SizeOf(typeof(FAIM_Buffer)), typeof(FAIM_Buffer));
-                    buffers[i] = ConversionMethods.CopyToManaged(innerBuffer);
+            // The native output buffer is copied here and then released, as in InferResults,
+            // since the caller never sees it.
+            try
+            {
+                buffers = new Buffer[nativeBuffer.nNumberOfOutputBuffers];
+                for (int i = 0; i < nativeBuffer.nNumberOfOutputBuffers; i++){
+                        FAIM_Buffer innerBuffer = (FAIM_Buffer)Marshal.PtrToStructure(nativeBuffer.buffers + i * Marshal.SizeOf(typeof(FAIM_Buffer)), typeof(FAIM_Buffer));
+                        buffers[i] = ConversionMethods.CopyToManaged(innerBuffer);
+                }
+            }
+            finally
+            {
+                NativeMethods.FAIM_release_output_buffer(ref nativeBuffer);
             }
         }
 
