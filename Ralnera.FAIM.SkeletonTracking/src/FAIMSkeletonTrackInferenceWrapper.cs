@@ -183,8 +183,8 @@ namespace Ralnera.FAIM.SkeletonTracking
                         // Skeleton records sit in one contiguous native array. Record i starts at
                         // skeletons + i * sizeof(FAIM_SKEL_KeypointsBuffer). For example, on
                         // 64-bit that size is 32 bytes, so record 2 starts at offset 64.
-                        int skeletonIntPtrSize = Marshal.SizeOf(typeof(FAIM_SKEL_KeypointsBuffer));
-                        var currentSkeleton = (FAIM_SKEL_KeypointsBuffer)Marshal.PtrToStructure(skeletonsBuffer.skeletons + index * skeletonIntPtrSize, typeof(FAIM_SKEL_KeypointsBuffer));
+                        int keypointsBufferSize = Marshal.SizeOf(typeof(FAIM_SKEL_KeypointsBuffer));
+                        var currentSkeleton = (FAIM_SKEL_KeypointsBuffer)Marshal.PtrToStructure(skeletonsBuffer.skeletons + index * keypointsBufferSize, typeof(FAIM_SKEL_KeypointsBuffer));
 
                         int nJoints = currentSkeleton.numKeyPoints;
 
@@ -307,9 +307,9 @@ namespace Ralnera.FAIM.SkeletonTracking
                 skeletons = new List<SkeletonKeypoints>();
                 for (int index = 0; index < skeletonsBuffer.numSkeletons; ++index)
                 {
-                    int skeletonIntPtrSize = Marshal.SizeOf(typeof(FAIM_SKEL_KeypointsBuffer));
+                    int keypointsBufferSize = Marshal.SizeOf(typeof(FAIM_SKEL_KeypointsBuffer));
                     // Same array stride as in RunInference.
-                    var currentSkeleton = (FAIM_SKEL_KeypointsBuffer)Marshal.PtrToStructure(skeletonsBuffer.skeletons + index * skeletonIntPtrSize, typeof(FAIM_SKEL_KeypointsBuffer));
+                    var currentSkeleton = (FAIM_SKEL_KeypointsBuffer)Marshal.PtrToStructure(skeletonsBuffer.skeletons + index * keypointsBufferSize, typeof(FAIM_SKEL_KeypointsBuffer));
 
                     int nJoints = currentSkeleton.numKeyPoints;
 
