@@ -21,7 +21,7 @@ namespace Ralnera.FAIM
             SetHandle(handle);
             // Stores the native destroy function that ReleaseHandle calls exactly once, when the
             // SafeHandle is disposed or finalized.
-            _destroyHandle = new DestroyHandle(destroyHandle);
+            _destroyHandle = destroyHandle;
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Ralnera.FAIM
             if (!disposed)
             {
                 // The native image data belongs to this wrapper, so it must outlive any native
-                // call that reads it. In the callers shown, the `using` block spans the native
+                // call that reads it. In its callers, the `using` block spans the native
                 // call.
                 Marshal.FreeHGlobal(faimImage.data);
             }
